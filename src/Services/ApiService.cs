@@ -10,7 +10,7 @@ public class ApiService : IApiService
 {
     private readonly IRestService _restService;
     private readonly IUserDataService _userDataService;
-    private readonly string _baseUrl = "https://serviceapi.alerts.example/api/1.1";
+    private readonly string _baseUrl = Environment.GetEnvironmentVariable("DALTANIA_API_URL") ?? "https://serviceapi.alerts.example/api/1.1";
     
     public ApiService(IRestService restService, IUserDataService userDataService)
     {

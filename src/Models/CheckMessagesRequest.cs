@@ -1,0 +1,6 @@
+namespace DaltaNia.Models;
+
+public class CheckMessagesRequest
+{
+    public string uniqueid { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace DaltaNia.Models;
+
+public class LoginRequest
+{
+    public string notifierid { get; set; }
+}

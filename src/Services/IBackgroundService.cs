@@ -1,0 +1,8 @@
+namespace DaltaNia.Services;
+
+public interface IBackgroundService
+{
+    Task StartBackgroundService();
+    Task StopBackgroundService();
+    bool IsBackgroundServiceRunning();
+}
