@@ -134,7 +134,7 @@ public class NotificationsViewModel : BaseViewModel
         OpenLinkCommand = new Command<Notification>(async (notification) => await OpenNotificationLink(notification));
         ManualCheckCommand = new Command(async () => await ManualCheckNotifications());
         LogoffCommand = new Command(async () => await PerformLogoff());
-        SetPollingIntervalCommand = new Command<int>((interval) => PollingInterval = interval);
+        SetPollingIntervalCommand = new Command<string>((interval) => PollingInterval = int.Parse(interval));
         ToggleSilenceCommand = new Command(() => NotificationsSilenced = !NotificationsSilenced);
         ArchiveNotificationCommand = new Command<Notification>(async (notification) => await ArchiveNotification(notification));
         ReplyToNotificationCommand = new Command<Notification>(async (notification) => await ReplyToNotification(notification));
@@ -256,20 +256,21 @@ public class NotificationsViewModel : BaseViewModel
     public async Task LoadNotificationsAsync(bool isUserInitiated = false)
     {
         // Evita aggiornamenti troppo frequenti, ma permetti sempre aggiornamenti manuali
-        await MainThread.InvokeOnMainThreadAsync(async () => 
+        var canLoad = await MainThread.InvokeOnMainThreadAsync(() => 
         {
             // Se l'aggiornamento non è manuale ed è troppo ravvicinato, azzera lo stato di caricamento
             if (!isUserInitiated && (DateTime.Now.Subtract(_lastUpdateTime).TotalSeconds < 3))
             {
                 IsBusy = false;
-                return;
+                return false;
             }
             
             // This check-and-set runs on the main thread, so two loads cannot both claim IsBusy.
-            // The IsBusy return only exits the lambda, though, and the method goes on to fetch.
-            if (IsBusy) return;
+            if (IsBusy) return false;
             IsBusy = true;
+            return true;
         });
+        if (!canLoad) return;
         
         try
         {
