@@ -146,7 +146,9 @@ public sealed partial class Phone
                 Run(() => Tap(target));
                 break;
             case "type" when number >= 1 && number <= _numbered.Count && _numbered[number - 1] is Entry entry:
-                Run(() => entry.Text = words.ElementAtOrDefault(2) ?? "");
+                // The keyboard stops at the field's length before the app sees the text
+                var typed = words.ElementAtOrDefault(2) ?? "";
+                Run(() => entry.Text = entry.MaxLength >= 0 && typed.Length > entry.MaxLength ? typed[..entry.MaxLength] : typed);
                 break;
             case "wait":
                 Thread.Sleep(TimeSpan.FromSeconds(number));
