@@ -3,6 +3,7 @@
 // created and shown as Shell navigates, dialogs answered from the user's input, and the
 // notification shade. The app itself is the real MauiProgram.CreateMauiApp().
 using System.Collections.Concurrent;
+using DiagnosticListener = System.Diagnostics.DiagnosticListener;
 using System.Reflection;
 using System.Text.Json;
 using Android.App;
@@ -21,6 +22,7 @@ public sealed partial class Phone : IPlatformApplication
     private TaskCompletionSource<string?>? _prompt;
     private DateTime _lastWork = DateTime.UtcNow;
     private int _working;
+    private int _requests;
     private Page? _shownPage;
 
     public IServiceProvider Services { get; private set; } = null!;
@@ -42,6 +44,7 @@ public sealed partial class Phone : IPlatformApplication
     public static Phone Start(string preferencesPath)
     {
         var phone = new Phone();
+        DiagnosticListener.AllListeners.Subscribe(new Network(phone));
         phone.Run(() => phone.Boot(preferencesPath)).GetAwaiter().GetResult();
         phone.WaitIdle();
         return phone;
@@ -150,7 +153,8 @@ public sealed partial class Phone : IPlatformApplication
     public Task Run(Action work) => Run(() => { work(); return true; });
 
     /// <summary>
-    /// Waits until the main thread has had nothing to do for a moment (or ten seconds passed).
+    /// Waits until the main thread and the network have had nothing to do for a moment (or ten
+    /// seconds passed).
     /// </summary>
     public void WaitIdle()
     {
@@ -158,7 +162,7 @@ public sealed partial class Phone : IPlatformApplication
         while (DateTime.UtcNow < limit)
         {
             Thread.Sleep(50);
-            if (_queue.Count == 0 && _working == 0 && DateTime.UtcNow - _lastWork > TimeSpan.FromMilliseconds(400))
+            if (_queue.Count == 0 && _working == 0 && _requests == 0 && DateTime.UtcNow - _lastWork > TimeSpan.FromMilliseconds(400))
                 return;
         }
     }
@@ -190,6 +194,35 @@ public sealed partial class Phone : IPlatformApplication
         Console.WriteLine($"[Domanda] {prompt.Title} {prompt.Message} (scrivi la risposta; riga vuota = {prompt.Cancel})");
         _prompt = new TaskCompletionSource<string?>();
         return _prompt.Task;
+    }
+
+    // The phone's network: a request in flight keeps the phone busy
+    private sealed class Network(Phone phone) : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object?>>
+    {
+        public void OnNext(DiagnosticListener listener)
+        {
+            if (listener.Name == "HttpHandlerDiagnosticListener")
+                listener.Subscribe(this);
+        }
+
+        public void OnNext(KeyValuePair<string, object?> value)
+        {
+            if (value.Key == "System.Net.Http.HttpRequestOut.Start")
+                Interlocked.Increment(ref phone._requests);
+            else if (value.Key == "System.Net.Http.HttpRequestOut.Stop")
+            {
+                phone._lastWork = DateTime.UtcNow;
+                Interlocked.Decrement(ref phone._requests);
+            }
+        }
+
+        public void OnCompleted()
+        {
+        }
+
+        public void OnError(Exception error)
+        {
+        }
     }
 
     private sealed class MainThreadContext(Phone phone) : SynchronizationContext

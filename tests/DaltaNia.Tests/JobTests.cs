@@ -28,7 +28,7 @@ public class JobTests(AppFixture app)
         var userData = app.Service<IUserDataService>();
         Assert.Equal("PH-7F3A91C2", userData.GetUserId());
         Assert.Equal("Mario Rossi", userData.GetDisplayName());
-        Assert.Equal("101", userData.GetUserDataAsync().Result!.id);
+        Assert.Equal("101", userData.GetUserDataAsync().GetAwaiter().GetResult()!.id);
     }
 
     [Fact]
@@ -185,7 +185,7 @@ public class JobTests(AppFixture app)
     }
 
     [Fact]
-    public void NotificationTap_MarksSeenAndOpensTheListOrLogin()
+    public async Task NotificationTap_MarksSeenAndOpensTheListOrLogin()
     {
         app.ResetData();
         app.LogIn();
@@ -199,7 +199,7 @@ public class JobTests(AppFixture app)
 
         app.LogOut();
         var local = app.Service<ILocalNotificationService>();
-        app.Phone.Run(() => local.ShowNotification(new Notification { id = "1", title = "Vecchio avviso" })).Result.Wait();
+        await await app.Phone.Run(() => local.ShowNotification(new Notification { id = "1", title = "Vecchio avviso" }));
         output = app.Send($"open {app.Shade.Count}");
         Assert.Contains("=== Login ===", output);
         Assert.False((bool)app.Message("1")["archived"]);
