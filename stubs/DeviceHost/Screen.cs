@@ -98,14 +98,13 @@ public sealed partial class Phone
             ContentView content => new[] { content.Content },
             Border border => new[] { border.Content },
             ScrollView scroll => new[] { scroll.Content },
-            _ => Enumerable.Empty<Element>()
+            _ => Enumerable.Empty<Element?>()
         };
         // Later children are drawn on top: an open overlay hides what lies under it
-        var shown = children.Where(c => c is not VisualElement { IsVisible: false }).ToList();
+        var shown = children.OfType<Element>().Where(c => c is not VisualElement { IsVisible: false }).ToList();
         var overlay = shown.LastOrDefault(c => c is VisualElement { ZIndex: > 0 });
         foreach (var child in overlay != null ? new List<Element> { overlay } : shown)
-            if (child != null)
-                Describe(child, lines, indent + "  ");
+            Describe(child, lines, indent + "  ");
     }
 
     private void Tap(Element element)

@@ -19,7 +19,7 @@ public class JobTests(AppFixture app)
     }
 
     [Fact]
-    public void Login_SavesTheUserAndOpensNotifications()
+    public async Task Login_SavesTheUserAndOpensNotifications()
     {
         app.ResetData();
         var output = app.LogIn("MARIO2025");
@@ -28,7 +28,7 @@ public class JobTests(AppFixture app)
         var userData = app.Service<IUserDataService>();
         Assert.Equal("PH-7F3A91C2", userData.GetUserId());
         Assert.Equal("Mario Rossi", userData.GetDisplayName());
-        Assert.Equal("101", userData.GetUserDataAsync().GetAwaiter().GetResult()!.id);
+        Assert.Equal("101", (await userData.GetUserDataAsync())!.id);
     }
 
     [Fact]
