@@ -30,7 +30,6 @@ public sealed partial class Phone : IPlatformApplication
     public App App { get; private set; } = null!;
     public Window Window { get; private set; } = null!;
     public Shell Shell => (Shell)Window.Page!;
-    public Page? CurrentPage => _shownPage;
 
     private Phone()
     {

@@ -84,6 +84,11 @@ public class JobTests(AppFixture app)
 
         Assert.Contains("Avviso aggiornato", app.Phone.Look());
         Assert.DoesNotContain(app.Shade, n => n.Title == "Avviso aggiornato");
+
+        var mark = app.Mark();
+        app.Phone.Run(() => app.Notifications.ManualCheckCommand.Execute(null));
+        app.Phone.WaitIdle();
+        Assert.Contains("[Toast] Controllo notifiche completato", app.Output(mark));
     }
 
     [Fact]
