@@ -26,7 +26,7 @@ public sealed partial class Phone
     }).GetAwaiter().GetResult();
 
     /// <summary>
-    /// The number that the last look gave to the first element whose line holds the text.
+    /// The number that a fresh look gives to the first element whose line holds the text.
     /// </summary>
     public int NumberOf(string text)
     {
