@@ -46,8 +46,6 @@ public sealed class AppFixture
         Phone = Phone.Start(Path.Combine(folder, "preferences.json"));
         StartOutput = Output(0);
         StartScreen = Phone.Look();
-        // The watcher's own test starts it again; elsewhere it would add device notifications
-        Service<IBackgroundService>().StopBackgroundService();
     }
 
     public Phone Phone { get; }
@@ -135,12 +133,18 @@ public sealed class AppFixture
         } while (Data().ToJsonString() != wanted);
     }
 
-    public void AddMessage(string id, string title, string userId = "101", bool allowReply = false) => EditData(data =>
-        data["notifications"]!.AsArray().Add(new JsonObject
-        {
-            ["id"] = id, ["userid"] = userId, ["title"] = title, ["text"] = $"Testo di {title}",
-            ["allowreply"] = allowReply, ["hasreplied"] = false, ["archived"] = false
-        }));
+    /// <summary>
+    /// Adds the messages in one write, so that one load of the app sees them all.
+    /// </summary>
+    public void AddMessages(params string[] titles) => EditData(data =>
+    {
+        foreach (var title in titles)
+            data["notifications"]!.AsArray().Add(new JsonObject
+            {
+                ["id"] = Guid.NewGuid().ToString("N"), ["userid"] = "101", ["title"] = title, ["text"] = $"Testo di {title}",
+                ["allowreply"] = false, ["hasreplied"] = false, ["archived"] = false
+            });
+    });
 
     public static bool WaitFor(Func<bool> condition, int seconds)
     {

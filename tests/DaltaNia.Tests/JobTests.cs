@@ -78,7 +78,7 @@ public class JobTests(AppFixture app)
     {
         app.ResetData();
         app.LogIn();
-        app.AddMessage("20", "Avviso aggiornato");
+        app.AddMessages("Avviso aggiornato");
 
         app.Tap("(refresh.png)");
 
@@ -92,16 +92,22 @@ public class JobTests(AppFixture app)
     }
 
     [Fact]
-    public void Polling_ReloadsEveryMinuteAndNotifiesNewMessages()
+    public void Polling_ReloadsEveryMinuteAndNotifiesNewMessagesOnce()
     {
         app.ResetData();
         app.LogIn();
         app.Tap("(settings.png)");
         app.Tap("(1 min)");
         app.Tap("(tocca fuori)");
-        app.AddMessage("21", "Avviso del timer");
+        // Logoff stopped the watcher; going to sleep starts it again beside the list's timer
+        app.Send("sleep");
+        app.Send("resume");
+        app.AddMessages("Avviso del timer", "Secondo avviso");
 
-        Assert.True(AppFixture.WaitFor(() => app.Shade.Any(n => n.Title == "Avviso del timer"), 75));
+        // By then the list's timer and the watcher have each checked at least once
+        Thread.Sleep(TimeSpan.FromSeconds(65));
+        Assert.Single(app.Shade, n => n.Title == "Avviso del timer");
+        Assert.Single(app.Shade, n => n.Title == "Secondo avviso");
         Assert.Contains(app.Notifications.Notifications, n => n.title == "Avviso del timer");
     }
 
@@ -211,24 +217,28 @@ public class JobTests(AppFixture app)
     }
 
     [Fact]
-    public void Watcher_RestartsOnSleepNotifiesNewMessagesAndStopsOnLogoff()
+    public void Watcher_RestartsOnSleepSummarizesNewMessagesAndStopsOnLogoff()
     {
         app.ResetData();
         app.LogIn();
         app.Tap("(settings.png)");
         app.Tap("(15 min)");
         app.Tap("(tocca fuori)");
+        // The list reloads when the toast closes, about 2.3 s on; after that only the watcher checks
+        Thread.Sleep(3000);
+        app.Phone.WaitIdle();
         var background = app.Service<IBackgroundService>();
         background.StopBackgroundService();
 
         app.Send("sleep");
         Assert.True(background.IsBackgroundServiceRunning());
-        app.Send("resume");
-        app.AddMessage("22", "Avviso del servizio");
+        var titles = new[] { "Primo", "Secondo", "Terzo", "Quarto" };
+        app.AddMessages(titles);
 
-        Assert.True(AppFixture.WaitFor(() => app.Shade.Any(n => n.Title == "Avviso del servizio"), 75));
-        Assert.Single(app.Shade, n => n.Title == "Avviso del servizio");
-        Assert.DoesNotContain(app.Notifications.Notifications, n => n.title == "Avviso del servizio");
+        Assert.True(AppFixture.WaitFor(() => app.Shade.Any(n => n.Title == "Hai 4 nuove notifiche" && n.Description == "Da Comune di Valdora"), 75));
+        Assert.DoesNotContain(app.Shade, n => titles.Contains(n.Title));
+        Assert.Contains(app.Notifications.Notifications, n => n.title == "Quarto");
+        app.Send("resume");
         app.LogOut();
         Assert.False(background.IsBackgroundServiceRunning());
     }

@@ -21,36 +21,12 @@ public class RuleTests(AppFixture app)
         var viewModel = app.Notifications;
 
         await viewModel.LoadNotificationsAsync(false);
-        app.AddMessage("30", "Troppo presto");
+        app.AddMessages("Troppo presto");
         await viewModel.LoadNotificationsAsync(false);
         Assert.DoesNotContain(viewModel.Notifications, n => n.title == "Troppo presto");
 
         await viewModel.LoadNotificationsAsync(true);
         Assert.Contains(viewModel.Notifications, n => n.title == "Troppo presto");
-    }
-
-    [Fact]
-    public async Task Polling_NotifiesUpToThreeOneByOneAndMoreAsASummary()
-    {
-        app.ResetData();
-        app.LogIn();
-        var viewModel = app.Notifications;
-
-        app.AddMessage("31", "Primo nuovo");
-        app.AddMessage("32", "Secondo nuovo");
-        Thread.Sleep(3100);
-        await viewModel.LoadNotificationsAsync(false);
-        app.Phone.WaitIdle();
-        Assert.Contains(app.Shade, n => n.Title == "Primo nuovo");
-        Assert.Contains(app.Shade, n => n.Title == "Secondo nuovo");
-
-        for (var i = 33; i < 37; i++)
-            app.AddMessage($"{i}", $"Messaggio {i}");
-        Thread.Sleep(3100);
-        await viewModel.LoadNotificationsAsync(false);
-        app.Phone.WaitIdle();
-        Assert.Contains(app.Shade, n => n.Title == "Hai 4 nuove notifiche" && n.Description == "Da Comune di Valdora");
-        Assert.DoesNotContain(app.Shade, n => n.Title == "Messaggio 33");
     }
 
     [Fact]

@@ -1,23 +1,22 @@
 using Android.App;
 using Android.Content;
 using Android.OS;
-using DaltaNia.Models;
 using DaltaNia.Services;
+using DaltaNia.ViewModels;
 
 namespace DaltaNia.Platforms.Android;
 
 /// <summary>
-/// Foreground service that keeps checking the alerts service while the app sleeps: every minute
-/// it asks for the logged-in user's messages and shows, once each, those created after it started.
+/// Foreground service that keeps checking the alerts service while the app sleeps: every minute,
+/// while a user is logged in, it reloads the message list, which alone decides what is new and
+/// raises the device notifications.
 /// </summary>
 public class BackgroundNotificationService : Service
 {
     private const int ForegroundNotificationId = 1001;
     private static readonly TimeSpan CheckInterval = TimeSpan.FromMinutes(1);
 
-    private readonly HashSet<string> _shownIds = new();
     private CancellationTokenSource? _cancellation;
-    private DateTime _startedAt;
 
     public override IBinder? OnBind(Intent? intent) => null;
 
@@ -33,7 +32,6 @@ public class BackgroundNotificationService : Service
 
         if (_cancellation == null)
         {
-            _startedAt = DateTime.UtcNow;
             _cancellation = new CancellationTokenSource();
             var token = _cancellation.Token;
             Task.Run(() => CheckLoop(token));
@@ -72,23 +70,9 @@ public class BackgroundNotificationService : Service
     private async Task CheckMessages()
     {
         var services = IPlatformApplication.Current?.Services;
-        var userDataService = services?.GetService<IUserDataService>();
-        var uniqueId = userDataService?.GetUserId();
-        if (string.IsNullOrEmpty(uniqueId))
+        if (services?.GetService<IUserDataService>()?.IsUserLoggedIn() != true)
             return;
 
-        var apiService = services.GetRequiredService<IApiService>();
-        var response = await apiService.CheckNotificationsAsync(new CheckMessagesRequest { uniqueid = uniqueId });
-        if (response == null || !response.success || response.content == null)
-            return;
-
-        var localNotificationService = services.GetRequiredService<ILocalNotificationService>();
-        foreach (var message in response.content)
-        {
-            if (message.creationdate?.ToUniversalTime() > _startedAt && _shownIds.Add(message.id))
-            {
-                await localNotificationService.ShowNotification(message);
-            }
-        }
+        await services.GetRequiredService<NotificationsViewModel>().LoadNotificationsAsync(false);
     }
 }
