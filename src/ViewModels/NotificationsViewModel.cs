@@ -513,7 +513,7 @@ public class NotificationsViewModel : BaseViewModel
                         // Mostra una notifica che raggruppa tutte le notifiche se ci sono molte notifiche
                         await _localNotificationService.ShowSimpleNotification(
                             $"Hai {newNotifications.Count} nuove notifiche",
-                            $"Da {WebsiteTitle}");
+                            $"Da {_userDataService.GetWebsiteTitle()}");
                     }
                     else if (newNotifications.Count > 0)
                     {

@@ -229,6 +229,8 @@ public class JobTests(AppFixture app)
         app.Phone.WaitIdle();
         var background = app.Service<IBackgroundService>();
         background.StopBackgroundService();
+        // As after a start with a saved login, where the page has not appeared yet
+        app.Notifications.WebsiteTitle = string.Empty;
 
         app.Send("sleep");
         Assert.True(background.IsBackgroundServiceRunning());
