@@ -152,8 +152,8 @@ public sealed partial class Phone : IPlatformApplication
     public Task Run(Action work) => Run(() => { work(); return true; });
 
     /// <summary>
-    /// Waits until the main thread and the network have had nothing to do for a moment (or ten
-    /// seconds passed).
+    /// Waits until the main thread, the thread pool's queue and the network have had nothing to do
+    /// for a moment (or ten seconds passed).
     /// </summary>
     public void WaitIdle()
     {
@@ -161,7 +161,7 @@ public sealed partial class Phone : IPlatformApplication
         while (DateTime.UtcNow < limit)
         {
             Thread.Sleep(50);
-            if (_queue.Count == 0 && _working == 0 && _requests == 0 && DateTime.UtcNow - _lastWork > TimeSpan.FromMilliseconds(400))
+            if (_queue.Count == 0 && _working == 0 && _requests == 0 && ThreadPool.PendingWorkItemCount == 0 && DateTime.UtcNow - _lastWork > TimeSpan.FromMilliseconds(400))
                 return;
         }
     }
