@@ -230,7 +230,7 @@ public class JobTests(AppFixture app)
         var background = app.Service<IBackgroundService>();
         background.StopBackgroundService();
         // As after a start with a saved login, where the page has not appeared yet
-        app.Notifications.WebsiteTitle = string.Empty;
+        app.Phone.Run(() => app.Notifications.WebsiteTitle = string.Empty).Wait();
 
         app.Send("sleep");
         Assert.True(background.IsBackgroundServiceRunning());
