@@ -121,9 +121,8 @@ public class RestService : IRestService
             var response = await _httpClient.PostAsync(uri, content);
             
             var responseContent = await response.Content.ReadAsStringAsync();
-            // The full response body is written to the console, including any login data it
-            // carries.
-            Console.WriteLine($"API Response: {responseContent}");
+            // Only the status is written to the console; the body may carry the user's login data.
+            Console.WriteLine($"API Response: {(int)response.StatusCode}");
 
             if (response.IsSuccessStatusCode)
             {

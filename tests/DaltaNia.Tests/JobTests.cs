@@ -25,6 +25,7 @@ public class JobTests(AppFixture app)
         var output = app.LogIn("MARIO2025");
 
         Assert.Contains("=== Notifications ===", output);
+        Assert.DoesNotContain("PH-7F3A91C2", output);
         var userData = app.Service<IUserDataService>();
         Assert.Equal("PH-7F3A91C2", userData.GetUserId());
         Assert.Equal("Mario Rossi", userData.GetDisplayName());
