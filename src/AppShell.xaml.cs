@@ -8,9 +8,7 @@ public partial class AppShell : Shell
     {
         InitializeComponent();
 
-        // Registra le route per la navigazione
-        Routing.RegisterRoute(nameof(NotificationsPage), typeof(NotificationsPage));
-        // Both pages are also declared as Shell content with the same route names.
-        Routing.RegisterRoute(nameof(LoginPage), typeof(LoginPage));
+        // Both pages' routes come from their Shell content; a global route under the same name
+        // makes Shell's modal pops throw on ambiguous matches, so no toast would ever close.
     }
 }

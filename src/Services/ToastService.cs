@@ -68,9 +68,12 @@ public class ToastService : IToastService
                 await Task.Delay(duration ?? DefaultDuration);
 
                 await toastFrame.FadeTo(0, (uint)150);
-                // The pop removes whatever modal is on top; a modal pushed meanwhile would be
-                // popped instead of the toast.
-                await currentPage.Navigation.PopModalAsync();
+                // The pop removes whatever modal is on top, so a modal pushed meanwhile is left to
+                // close first; a toast already gone from the stack is not popped again.
+                while (currentPage.Navigation.ModalStack.Contains(modalPage) && currentPage.Navigation.ModalStack[^1] != modalPage)
+                    await Task.Delay(100);
+                if (currentPage.Navigation.ModalStack.Contains(modalPage))
+                    await currentPage.Navigation.PopModalAsync();
             }
             catch (Exception)
             {

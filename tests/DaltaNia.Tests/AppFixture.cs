@@ -146,6 +146,15 @@ public sealed class AppFixture
             });
     });
 
+    /// <summary>
+    /// Waits until every toast has closed and the page shown again under them has reloaded.
+    /// </summary>
+    public void WaitForToasts()
+    {
+        Assert.True(WaitFor(() => Phone.Shell.Navigation.ModalStack.Count == 0, 10));
+        Phone.WaitIdle();
+    }
+
     public static bool WaitFor(Func<bool> condition, int seconds)
     {
         var limit = DateTime.UtcNow.AddSeconds(seconds);

@@ -113,11 +113,11 @@ public class JobTests(AppFixture app)
     }
 
     [Fact]
-    public void Settings_IntervalSilenceAndLogoff()
+    public async Task Settings_IntervalSilenceAndLogoff()
     {
         app.ResetData();
         app.LogIn();
-        app.Service<IBackgroundService>().StartBackgroundService();
+        await app.Service<IBackgroundService>().StartBackgroundService();
 
         Assert.Contains("Impostazioni", app.Tap("(settings.png)"));
         var output = app.Tap("(5 min)");
@@ -137,6 +137,14 @@ public class JobTests(AppFixture app)
         Assert.False(app.Service<IBackgroundService>().IsBackgroundServiceRunning());
         Assert.Empty(app.Notifications.Notifications);
         Assert.Empty(app.Shade);
+
+        // A toast that ends under a later one leaves that one in front; then both close
+        var toasts = app.Service<IToastService>();
+        _ = toasts.ShowToastAsync("Primo", TimeSpan.FromSeconds(0.5));
+        _ = toasts.ShowToastAsync("Secondo", TimeSpan.FromSeconds(3));
+        await Task.Delay(1500);
+        Assert.Equal("Secondo", await app.Phone.Run(() => app.Phone.Shell.Navigation.ModalStack[^1].GetVisualTreeDescendants().OfType<Label>().Single().Text));
+        app.WaitForToasts();
     }
 
     [Fact]
@@ -165,6 +173,7 @@ public class JobTests(AppFixture app)
         Assert.True((bool)app.Message("2")["archived"]);
         Assert.DoesNotContain("Assemblea pubblica", app.Phone.Look());
 
+        app.WaitForToasts();
         app.EditData(data => data["notifications"]![0]!["archived"] = true);
         output = app.Tap("(Archivia)");
         Assert.Contains("[Avviso] Errore: Notifica non trovata", output);
