@@ -138,9 +138,8 @@ public class UserDataService : IUserDataService
         {
             // Controlla se siamo in ora legale (semplificazione)
             // Ora legale: ultima domenica di marzo - ultima domenica di ottobre
-            bool isDST = IsDaylightSavingTime(dateTime);
-            // The DST check compares the raw input against UTC bounds before conversion, so a
-            // local input is judged by its local clock time.
+            // The DST check compares the input, taken as UTC, against the UTC switch times.
+            bool isDST = IsDaylightSavingTime(dateTime.ToUniversalTime());
             TimeSpan offset = isDST ? ITALIAN_TIMEZONE_OFFSET_DST : ITALIAN_TIMEZONE_OFFSET_STANDARD;
             
             // Converti l'orario UTC in orario italiano
@@ -189,12 +188,12 @@ public class UserDataService : IUserDataService
         // Determina se la data è nell'intervallo di ora legale
         // L'ora legale inizia alle 2:00 dell'ultima domenica di marzo
         // e termina alle 3:00 dell'ultima domenica di ottobre
-        DateTime dstStart = new DateTime(marchLastSunday.Year, marchLastSunday.Month, marchLastSunday.Day, 2, 0, 0, DateTimeKind.Utc);
-        // The switch times are taken as UTC 2:00 and 3:00 on those Sundays; the result depends
-        // only on the calendar date and clock of the input.
-        DateTime dstEnd = new DateTime(octoberLastSunday.Year, octoberLastSunday.Month, octoberLastSunday.Day, 3, 0, 0, DateTimeKind.Utc);
+        DateTime dstStart = new DateTime(marchLastSunday.Year, marchLastSunday.Month, marchLastSunday.Day, 1, 0, 0, DateTimeKind.Utc);
+        // Italian 2:00 in March and 3:00 in October are both 01:00 UTC, the time the input is
+        // compared in.
+        DateTime dstEnd = new DateTime(octoberLastSunday.Year, octoberLastSunday.Month, octoberLastSunday.Day, 1, 0, 0, DateTimeKind.Utc);
         
-        // The end is exclusive, so exactly 03:00 on the October Sunday counts as standard time.
+        // The end is exclusive, so exactly 01:00 UTC on the October Sunday counts as standard time.
         return dateTime >= dstStart && dateTime < dstEnd;
     }
 

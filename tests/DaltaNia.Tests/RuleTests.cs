@@ -58,10 +58,10 @@ public class RuleTests(AppFixture app)
 
         Assert.Equal("15/01/2025 11:00:00", Format(1, 15, 10));
         Assert.Equal("01/07/2025 12:00:00", Format(7, 1, 10));
-        Assert.Equal("30/03/2025 02:59:00", Format(3, 30, 1, 59));
-        Assert.Equal("30/03/2025 04:00:00", Format(3, 30, 2));
-        Assert.Equal("26/10/2025 04:59:00", Format(10, 26, 2, 59));
-        Assert.Equal("26/10/2025 04:00:00", Format(10, 26, 3));
+        Assert.Equal("30/03/2025 01:59:00", Format(3, 30, 0, 59));
+        Assert.Equal("30/03/2025 03:00:00", Format(3, 30, 1));
+        Assert.Equal("26/10/2025 02:59:00", Format(10, 26, 0, 59));
+        Assert.Equal("26/10/2025 02:00:00", Format(10, 26, 1));
     }
 
     [Fact]
