@@ -27,6 +27,11 @@ public class RuleTests(AppFixture app)
 
         await viewModel.LoadNotificationsAsync(true);
         Assert.Contains(viewModel.Notifications, n => n.title == "Troppo presto");
+
+        // A load started while another runs asks the service nothing
+        var mark = app.Mark();
+        await Task.WhenAll(viewModel.LoadNotificationsAsync(true), viewModel.LoadNotificationsAsync(true));
+        Assert.Equal(1, System.Text.RegularExpressions.Regex.Count(app.Output(mark), "checkmessages"));
     }
 
     [Fact]
