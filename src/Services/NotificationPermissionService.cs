@@ -25,12 +25,10 @@ public static class NotificationPermissionService
                 // Android 13+ richiede POST_NOTIFICATIONS esplicito
                 if (OperatingSystem.IsAndroidVersionAtLeast(33))
                 {
-                    // On Android 13+ this also checks and requests the storage-read permission
-                    // before the notification permission, so two prompts can appear.
-                    var hasPostNotifications = await Permissions.CheckStatusAsync<Permissions.StorageRead>(); // Placeholder
+                    var hasPostNotifications = await Permissions.CheckStatusAsync<Permissions.PostNotifications>();
                     if (hasPostNotifications != PermissionStatus.Granted)
                     {
-                        await Permissions.RequestAsync<Permissions.StorageRead>(); // Placeholder
+                        await Permissions.RequestAsync<Permissions.PostNotifications>();
                     }
                     
                     // Richiedi esplicitamente POST_NOTIFICATIONS
