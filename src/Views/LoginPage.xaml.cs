@@ -22,7 +22,7 @@ public partial class LoginPage : ContentPage
         var entry = (Entry)sender;
         var newValue = e.NewTextValue;
 
-        // A cleared field returns here, so the view model keeps its previous NotifierId.
+        // A cleared field has nothing to filter; the Text binding has already emptied NotifierId.
         if (string.IsNullOrEmpty(newValue)) return;
 
         // Remove invalid characters and convert to uppercase
