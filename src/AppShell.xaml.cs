@@ -1,5 +1,3 @@
-using DaltaNia.Views;
-
 namespace DaltaNia;
 
 public partial class AppShell : Shell
