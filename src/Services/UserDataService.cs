@@ -138,12 +138,12 @@ public class UserDataService : IUserDataService
         {
             // Controlla se siamo in ora legale (semplificazione)
             // Ora legale: ultima domenica di marzo - ultima domenica di ottobre
-            // The DST check compares the input, taken as UTC, against the UTC switch times.
-            bool isDST = IsDaylightSavingTime(dateTime.ToUniversalTime());
+            DateTime utcDateTime = dateTime.Kind == DateTimeKind.Utc ? dateTime : dateTime.ToUniversalTime();
+            // The DST check compares the UTC time against the UTC switch times.
+            bool isDST = IsDaylightSavingTime(utcDateTime);
             TimeSpan offset = isDST ? ITALIAN_TIMEZONE_OFFSET_DST : ITALIAN_TIMEZONE_OFFSET_STANDARD;
             
             // Converti l'orario UTC in orario italiano
-            DateTime utcDateTime = dateTime.Kind == DateTimeKind.Utc ? dateTime : dateTime.ToUniversalTime();
             // Adds a fixed offset to UTC: 2024-07-01 10:00 UTC with DST gives 12:00; 2024-01-15
             // 10:00 UTC gives 11:00.
             DateTime italianTime = utcDateTime.Add(offset);
