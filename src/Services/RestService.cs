@@ -28,30 +28,30 @@ public class RestService : IRestService
     {
         if (typeof(TResponse) == typeof(LoginResponse))
         {
-            return (TResponse)Convert.ChangeType(new LoginResponse 
+            return new LoginResponse 
             { 
                 success = false, 
                 message = errorMessage
-            }, typeof(TResponse));
+            } as TResponse;
         }
         
         if (typeof(TResponse) == typeof(BaseResponse))
         {
-            return (TResponse)Convert.ChangeType(new BaseResponse 
+            return new BaseResponse 
             { 
                 success = false, 
                 message = errorMessage
-            }, typeof(TResponse));
+            } as TResponse;
         }
         
         if (typeof(TResponse) == typeof(NotificationsResponse))
         {
-            return (TResponse)Convert.ChangeType(new NotificationsResponse 
+            return new NotificationsResponse 
             { 
                 success = false, 
                 message = errorMessage,
                 content = new List<Notification>()
-            }, typeof(TResponse));
+            } as TResponse;
         }
         
         throw new InvalidOperationException($"Non è possibile creare una risposta di errore predefinita per il tipo {typeof(TResponse).Name}");

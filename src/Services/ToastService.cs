@@ -61,13 +61,13 @@ public class ToastService : IToastService
                 // over 150 ms.
                 toastFrame.Opacity = 0;
                
-                await toastFrame.FadeTo(ToastOpacity, (uint)150);
+                await toastFrame.FadeTo(ToastOpacity, 150);
              
                 // A null duration uses two seconds, so the toast stays about 2.3 s in all with
                 // both fades.
                 await Task.Delay(duration ?? DefaultDuration);
 
-                await toastFrame.FadeTo(0, (uint)150);
+                await toastFrame.FadeTo(0, 150);
                 // The pop removes whatever modal is on top, so a modal pushed meanwhile is left to
                 // close first; a toast already gone from the stack is not popped again.
                 while (currentPage.Navigation.ModalStack.Contains(modalPage) && currentPage.Navigation.ModalStack[^1] != modalPage)
