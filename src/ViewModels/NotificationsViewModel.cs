@@ -189,7 +189,7 @@ public class NotificationsViewModel : BaseViewModel
             _pollingTimer = null;
             
             // Kill the background service
-            var context = Platform.CurrentActivity ?? Platform.CurrentActivity ?? global::Android.App.Application.Context;
+            var context = Platform.CurrentActivity ?? global::Android.App.Application.Context;
             if (context != null)
             {
                 var intent = new Intent(context, typeof(BackgroundNotificationService));
