@@ -7,11 +7,10 @@ namespace DaltaNia.Services
     {
         /// <summary>
         /// The dialog shows userMessage if it is given, otherwise the exception message. logPrefix
-        /// and innerException do not reach the user.
+        /// and the inner exception do not reach the user.
         /// </summary>
         public async Task HandleExceptionAsync(Exception ex, string userMessage = null, string logPrefix = "Error")
         {
-            var innerException = ex.InnerException;
             string shortMessage = null;
             
             if (!string.IsNullOrEmpty(userMessage))
