@@ -227,20 +227,19 @@ public class JobTests(AppFixture app)
     }
 
     [Fact]
-    public void Watcher_RestartsOnSleepSummarizesNewMessagesAndStopsOnLogoff()
+    public async Task Watcher_RestartsOnSleepSummarizesNewMessagesAndStopsOnLogoff()
     {
         app.ResetData();
         app.LogIn();
         app.Tap("(settings.png)");
         app.Tap("(15 min)");
         app.Tap("(tocca fuori)");
-        // The list reloads when the toast closes, about 2.3 s on; after that only the watcher checks
-        Thread.Sleep(3000);
-        app.Phone.WaitIdle();
+        // The list reloads when the toast closes; after that only the watcher checks
+        app.WaitForToasts();
         var background = app.Service<IBackgroundService>();
         background.StopBackgroundService();
         // As after a start with a saved login, where the page has not appeared yet
-        app.Phone.Run(() => app.Notifications.WebsiteTitle = string.Empty).Wait();
+        await app.Phone.Run(() => app.Notifications.WebsiteTitle = string.Empty);
 
         app.Send("sleep");
         Assert.True(background.IsBackgroundServiceRunning());
